@@ -37,11 +37,14 @@ namespace BTEBlock {
                     throw new Exception("Unknown region: " + id);
                 }
             }
-            if (strict && GamePaths.Count == 0) {
+            if (!strict) {
+                return;
+            }
+            if (GamePaths.Count == 0) {
                 throw new Exception("No game path is set.");
             }
             foreach (string path in GamePaths) {
-                if (strict && !File.Exists(path)) {
+                if (!File.Exists(path)) {
                     throw new Exception("Game file not found: " + path);
                 }
             }

@@ -14,7 +14,7 @@ namespace BTEBlock.Tests
     {
         internal static void DeleteSavedSettings()
         {
-            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BTEBlock", "settings.xml"));
+            File.Delete(FirewallApplier.SavedPath);
         }
 
         private static Region MakeRegion(string id, int addresses)

@@ -10,19 +10,23 @@ namespace App.Automation {
     public static class FirewallApplier {
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(BTEBlock.Settings));
 
-        private static string SavedPath {
+        internal static string SavedPath {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BTEBlock", "settings.xml"); }
         }
 
         public static void A(BTEBlock.Settings settings) {
-            Directory.CreateDirectory(Path.GetDirectoryName(SavedPath));
-            using (FileStream stream = File.Create(SavedPath)) {
+            string path = SavedPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (FileStream stream = File.Create(path)) {
                 Serializer.Serialize(stream, settings);
             }
         }
 
         public static BTEBlock.Settings Load() {
-            string path = File.Exists(SavedPath) ? SavedPath : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml");
+            string path = SavedPath;
+            if (!File.Exists(path)) {
+                path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml");
+            }
             using (FileStream stream = File.OpenRead(path)) {
                 return (BTEBlock.Settings)Serializer.Deserialize(stream);
             }
