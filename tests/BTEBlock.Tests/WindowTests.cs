@@ -79,6 +79,13 @@ namespace BTEBlock.Tests
                 Assert.Equal(end, panel.ItemsPanel.Top);
                 Raise(panel, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, 120 * 50));
                 Assert.Equal(0, panel.ItemsPanel.Top);
+
+                // The arrow keys are input keys to the bar, so a dialog does not take them to move focus.
+                VerticalScrollBar bar = Find<VerticalScrollBar>(panel).Single();
+                MethodInfo isInputKey = typeof(Control).GetMethod("IsInputKey", BindingFlags.Instance | BindingFlags.NonPublic);
+                Assert.All(new object[] { Keys.Up, Keys.Down }, key => Assert.True((bool)isInputKey.Invoke(bar, new[] { key })));
+                Raise(bar, "OnKeyDown", new KeyEventArgs(Keys.Down));
+                Assert.Equal(-72, panel.ItemsPanel.Top);
             }
         }
 

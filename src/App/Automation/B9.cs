@@ -274,6 +274,12 @@ namespace App.Automation
       base.OnMouseUp(e);
     }
 
+    protected override bool IsInputKey(Keys keyData)
+    {
+      // The arrow keys scroll the bar, so they reach OnKeyDown instead of moving focus.
+      return keyData == Keys.Up || keyData == Keys.Down || base.IsInputKey(keyData);
+    }
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
       if (e.KeyCode == Keys.Down)
