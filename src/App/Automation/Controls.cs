@@ -31,7 +31,7 @@ namespace App.Automation
 			base.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, value: true);
 			base.FlatStyle = FlatStyle.Flat;
 			base.FlatAppearance.BorderSize = 0;
-			BackColor = i.Bl;
+			BackColor = Theme.Surface;
 			ForeColor = Color.White;
 			Cursor = Cursors.Hand;
 			Height = 42;
@@ -56,7 +56,7 @@ namespace App.Automation
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			base.OnMouseDown(e);
-			if (i.Bk)
+			if (Theme.AnimateRipple)
 			{
 				rippleProgress = 1f;
 				rippleCenter = e.Location;
@@ -87,17 +87,17 @@ namespace App.Automation
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			Color color = (IsSelected ? i.BN : ((!IsHighlighted) ? (isHovered ? Color.FromArgb(48, 49, 71) : i.Bl) : Color.FromArgb(68, 54, 102)));
-			Color color2 = Color.FromArgb(55, i.BM);
-			Color color3 = (IsSelected ? i.BL : ((!IsEmphasized) ? Color.White : i.BO));
+			Color color = (IsSelected ? Theme.Orange : ((!IsHighlighted) ? (isHovered ? Color.FromArgb(48, 49, 71) : Theme.Surface) : Color.FromArgb(68, 54, 102)));
+			Color color2 = Color.FromArgb(55, Theme.Muted);
+			Color color3 = (IsSelected ? Theme.Background : ((!IsEmphasized) ? Color.White : Theme.Red));
 			// The 3 px inset keeps the anti-aliased rounded border inside the control bounds.
-			i.A(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), color, IsHighlighted ? i.Bm : color2, 10);
-			if (rippleProgress > 0f && i.Bk)
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), color, IsHighlighted ? Theme.Accent : color2, 10);
+			if (rippleProgress > 0f && Theme.AnimateRipple)
 			{
 				// The clip is saved and restored so that only the ripple is clipped to the rounded
 				// shape, and the text and focus rectangle below draw unclipped.
 				GraphicsState gState = graphics.Save();
-				using (GraphicsPath path = i.A(new Rectangle(1, 1, base.Width - 3, base.Height - 3), 10))
+				using (GraphicsPath path = Theme.RoundedRectangle(new Rectangle(1, 1, base.Width - 3, base.Height - 3), 10))
 				{
 					graphics.SetClip(path);
 				}
@@ -105,7 +105,7 @@ namespace App.Automation
 				// alpha is progress * 38. At progress 0.52 on a 200 px button that is a 96 px
 				// radius at alpha 19.
 				float num = (1f - rippleProgress) * (float)base.Width;
-				using (SolidBrush brush = new SolidBrush(Color.FromArgb((int)(rippleProgress * 38f), IsSelected ? Color.White : i.Bm)))
+				using (SolidBrush brush = new SolidBrush(Color.FromArgb((int)(rippleProgress * 38f), IsSelected ? Color.White : Theme.Accent)))
 				{
 					graphics.FillEllipse(brush, (float)rippleCenter.X - num, (float)rippleCenter.Y - num, num * 2f, num * 2f);
 				}
@@ -118,10 +118,10 @@ namespace App.Automation
 			{
 				textFormatFlags |= TextFormatFlags.RightToLeft;
 			}
-			TextRenderer.DrawText((IDeviceContext)graphics, base.Text, base.Font, new Rectangle(8, 3, base.Width - 16, base.Height - 6), base.Enabled ? color3 : i.BM, textFormatFlags);
+			TextRenderer.DrawText((IDeviceContext)graphics, base.Text, base.Font, new Rectangle(8, 3, base.Width - 16, base.Height - 6), base.Enabled ? color3 : Theme.Muted, textFormatFlags);
 			if (Focused)
 			{
-				using (Pen pen = new Pen(i.Bm))
+				using (Pen pen = new Pen(Theme.Accent))
 				{
 					graphics.DrawRectangle(pen, 5, 5, base.Width - 11, base.Height - 11);
 				}
@@ -200,7 +200,7 @@ namespace App.Automation
 			}
 			menu = new ContextMenuStrip
 			{
-				BackColor = i.Bl,
+				BackColor = Theme.Surface,
 				ForeColor = Color.White,
 				ShowImageMargin = false,
 				Font = base.Font,
@@ -217,7 +217,7 @@ namespace App.Automation
 				ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(Options[index])
 				{
 					ForeColor = Color.White,
-					BackColor = i.Bl,
+					BackColor = Theme.Surface,
 					Checked = (index == selectedIndex)
 				};
 				toolStripMenuItem.Click += handler.OnItemClicked;
@@ -250,13 +250,13 @@ namespace App.Automation
 	}
 	internal sealed class DarkColorTable : ProfessionalColorTable
 	{
-		public override Color ToolStripDropDownBackground => i.Bl;
+		public override Color ToolStripDropDownBackground => Theme.Surface;
 
-		public override Color MenuBorder => i.BM;
+		public override Color MenuBorder => Theme.Muted;
 
 		public override Color MenuItemSelected => Color.FromArgb(68, 54, 102);
 
-		public override Color MenuItemBorder => i.Bm;
+		public override Color MenuItemBorder => Theme.Accent;
 	}
 	public sealed class RegionTile : Control
 	{
@@ -294,7 +294,7 @@ namespace App.Automation
 			Cursor = Cursors.Hand;
 			AccessibleRole = AccessibleRole.CheckButton;
 			Margin = new Padding(0, 0, 10, 8);
-			BackColor = i.BL;
+			BackColor = Theme.Background;
 		}
 
 		public void RefreshAccessibility()
@@ -388,25 +388,25 @@ namespace App.Automation
 			}
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			Color color = (IsActive ? i.BO : i.Bn);
-			i.A(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), IsActive ? Color.FromArgb(44, 31, 45) : (isHovered ? Color.FromArgb(38, 38, 59) : i.Bl), base.Focused ? i.BN : (IsActive ? Color.FromArgb(90, i.BO) : Color.FromArgb(36, i.BM)), 12);
-			i.A(graphics, new Rectangle(12, 18, 38, 38), Color.FromArgb(32, i.Bm), Color.FromArgb(28, i.Bm), 10);
+			Color color = (IsActive ? Theme.Red : Theme.Green);
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), IsActive ? Color.FromArgb(44, 31, 45) : (isHovered ? Color.FromArgb(38, 38, 59) : Theme.Surface), base.Focused ? Theme.Orange : (IsActive ? Color.FromArgb(90, Theme.Red) : Color.FromArgb(36, Theme.Muted)), 12);
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(12, 18, 38, 38), Color.FromArgb(32, Theme.Accent), Color.FromArgb(28, Theme.Accent), 10);
 			// The MiddleEast flag is tested after only the first two Id checks, so a middle-east
 			// region matching a later Id still gets the middle-east badge.
 			string text = ((CurrentRegion.Id == StringPool.GetString61()) ? StringPool.GetString449() : ((CurrentRegion.Id == StringPool.GetString65()) ? StringPool.GetString448() : (CurrentRegion.MiddleEast ? StringPool.GetString447() : ((CurrentRegion.Id == StringPool.GetString63()) ? StringPool.GetString446() : ((CurrentRegion.Id == StringPool.GetString69()) ? StringPool.GetString445() : ((CurrentRegion.Id == StringPool.GetString71()) ? StringPool.GetString444() : ((CurrentRegion.Id == StringPool.GetString79()) ? StringPool.GetString443() : ((CurrentRegion.Id == StringPool.GetString81()) ? StringPool.GetString442() : ((CurrentRegion.Id == StringPool.GetString77() || CurrentRegion.Id == StringPool.GetString75() || CurrentRegion.Id == StringPool.GetString73()) ? StringPool.GetString441() : StringPool.GetString440())))))))));
-			TextRenderer.DrawText((IDeviceContext)graphics, text, badgeFont, new Rectangle(12, 18, 38, 38), i.Bm, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText((IDeviceContext)graphics, text, badgeFont, new Rectangle(12, 18, 38, 38), Theme.Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 			TextFormatFlags textFormatFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter;
 			if (UseArabicNames)
 			{
 				textFormatFlags |= TextFormatFlags.Right | TextFormatFlags.RightToLeft;
 			}
 			TextRenderer.DrawText((IDeviceContext)graphics, UseArabicNames ? CurrentRegion.NameAr : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(CurrentRegion.NameEn).Replace(StringPool.GetString450(), StringPool.GetString451()), titleFont, new Rectangle(59, 9, base.Width - 83, 29), Color.White, textFormatFlags);
-			TextRenderer.DrawText((IDeviceContext)graphics, CurrentRegion.Id.ToUpperInvariant(), idFont, new Rectangle(60, 44, 48, 22), i.BM, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText((IDeviceContext)graphics, CurrentRegion.Id.ToUpperInvariant(), idFont, new Rectangle(60, 44, 48, 22), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 			// Measured latency up to 80 ms gets the first colour, 81 to 150 the second, and above
 			// 150 the third. A measured state with no value counts as above 150, and every other
 			// state uses the muted colour.
-			Color color2 = ((Latency.State == ItemKind.Third) ? (Latency.Milliseconds.GetValueOrDefault() <= 80 && Latency.Milliseconds.HasValue ? i.Bn : ((Latency.Milliseconds.GetValueOrDefault() <= 150 && Latency.Milliseconds.HasValue) ? i.BN : i.BO)) : i.BM);
-			i.A(graphics, new Rectangle(base.Width - 77, 42, 64, 26), Color.FromArgb(18, color2), Color.FromArgb(22, color2), 8);
+			Color color2 = ((Latency.State == ItemKind.Third) ? (Latency.Milliseconds.GetValueOrDefault() <= 80 && Latency.Milliseconds.HasValue ? Theme.Green : ((Latency.Milliseconds.GetValueOrDefault() <= 150 && Latency.Milliseconds.HasValue) ? Theme.Orange : Theme.Red)) : Theme.Muted);
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(base.Width - 77, 42, 64, 26), Color.FromArgb(18, color2), Color.FromArgb(22, color2), 8);
 			TextRenderer.DrawText((IDeviceContext)graphics, GetStatusText(), latencyFont, new Rectangle(base.Width - 76, 42, 62, 26), color2, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 			using (SolidBrush brush = new SolidBrush(color))
 			{

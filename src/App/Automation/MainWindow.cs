@@ -25,7 +25,7 @@ namespace App.Automation
 		public MainWindow()
 		{
 			Text = "Region blocker";
-			BackColor = i.BL;
+			BackColor = Theme.Background;
 			ClientSize = new Size(940, 560);
 			FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 54, Padding = new Padding(6) };
 			AddButton(bar, "Measure", Measure);

@@ -14,7 +14,7 @@ namespace App.Automation
       Bitmap bitmap = new Bitmap(size, size);
       using (Graphics graphics = Graphics.FromImage(bitmap))
       {
-        graphics.Clear(Color.FromArgb(25, 27, 43));
+        graphics.Clear(Theme.Background);
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         if (source != null)
         {
@@ -319,8 +319,8 @@ namespace App.Automation
     protected override void OnPaint(PaintEventArgs e)
     {
       e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-      i.A(e.Graphics, new Rectangle(3, 1, 4, Height - 3), Color.FromArgb(22, i.BM), Color.Transparent, 2);
-      i.A(e.Graphics, new Rectangle(2, GetThumbTop(), 6, Math.Min(Height - 1, GetThumbHeight())), Color.FromArgb(Focused ? 180 : 110, i.Bm), Color.Transparent, 3);
+      Theme.DrawRoundedRectangle(e.Graphics, new Rectangle(3, 1, 4, Height - 3), Color.FromArgb(22, Theme.Muted), Color.Transparent, 2);
+      Theme.DrawRoundedRectangle(e.Graphics, new Rectangle(2, GetThumbTop(), 6, Math.Min(Height - 1, GetThumbHeight())), Color.FromArgb(Focused ? 180 : 110, Theme.Accent), Color.Transparent, 3);
     }
   }
 }
