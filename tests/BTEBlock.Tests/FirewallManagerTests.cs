@@ -59,9 +59,9 @@ namespace BTEBlock.Tests
         [Fact]
         public void RulesEqualIgnoresOrderAndDuplicatesAndIsFalseOnABadMask()
         {
-            List<LayoutSettings> rules = new List<LayoutSettings> { new LayoutSettings { SubtitleText = "192.0.2.1,198.51.100.1" } };
-            Assert.True(FirewallManager.RulesEqual(rules, new List<LayoutSettings> { new LayoutSettings { SubtitleText = "198.51.100.1/32,192.0.2.1,192.0.2.1" } }));
-            Assert.False(FirewallManager.RulesEqual(rules, new List<LayoutSettings> { new LayoutSettings { SubtitleText = "192.0.2.1/255.0.255.0" } }));
+            List<LayoutSettings> rules = new List<LayoutSettings> { new LayoutSettings { RemoteAddresses = "192.0.2.1,198.51.100.1" } };
+            Assert.True(FirewallManager.RulesEqual(rules, new List<LayoutSettings> { new LayoutSettings { RemoteAddresses = "198.51.100.1/32,192.0.2.1,192.0.2.1" } }));
+            Assert.False(FirewallManager.RulesEqual(rules, new List<LayoutSettings> { new LayoutSettings { RemoteAddresses = "192.0.2.1/255.0.255.0" } }));
         }
 
         [Fact]
@@ -69,9 +69,9 @@ namespace BTEBlock.Tests
         {
             Settings settings = MakeSettings();
             List<LayoutSettings> rules = FirewallManager.BuildRules(settings, "batch");
-            Assert.Equal(new[] { "A.exe", "A.exe", "A.exe", "A.exe", "b.exe", "b.exe", "b.exe", "b.exe" }, rules.Select(r => Path.GetFileName(r.SubtitleLabel)));
-            Assert.Equal(new[] { 1, 64, 64, 2, 1, 64, 64, 2 }, rules.Select(r => r.SubtitleText.Split(',').Length));
-            Assert.Equal(rules.Count, rules.Select(r => r.TitleText).Distinct().Count());
+            Assert.Equal(new[] { "A.exe", "A.exe", "A.exe", "A.exe", "b.exe", "b.exe", "b.exe", "b.exe" }, rules.Select(r => Path.GetFileName(r.ApplicationName)));
+            Assert.Equal(new[] { 1, 64, 64, 2, 1, 64, 64, 2 }, rules.Select(r => r.RemoteAddresses.Split(',').Length));
+            Assert.Equal(rules.Count, rules.Select(r => r.Name).Distinct().Count());
         }
 
         [Fact]
@@ -134,13 +134,13 @@ namespace BTEBlock.Tests
 
             public List<LayoutSettings> GetItems() => Inner.GetItems();
 
-            public void AddItem(LayoutSettings node)
+            public void AddItem(LayoutSettings rule)
             {
                 if (AddsBeforeFailure-- == 0)
                 {
                     throw new Exception("add failed");
                 }
-                Inner.AddItem(node);
+                Inner.AddItem(rule);
             }
 
             public void RemoveByName(string name) => Inner.RemoveByName(name);
@@ -172,7 +172,7 @@ namespace BTEBlock.Tests
             List<LayoutSettings> installed = Installed();
             string report = FirewallManager.BuildReport(settings);
             Assert.Contains(StringPool.GetString37() + installed.Count + Environment.NewLine, report);
-            Assert.All(installed, rule => Assert.Contains(rule.TitleText + StringPool.GetString41(), report));
+            Assert.All(installed, rule => Assert.Contains(rule.Name + StringPool.GetString41(), report));
 
             FirewallManager.VerifyRuleSupport();
             Assert.True(FirewallManager.RulesEqual(installed, Installed()));

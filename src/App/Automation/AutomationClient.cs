@@ -16,45 +16,45 @@ namespace App.Automation {
             foreach (dynamic rule in policy.Rules) {
                 if (FirewallManager.IsOwnedRule(rule.Name, rule.Grouping)) {
                     items.Add(new LayoutSettings {
-                        TitleText = rule.Name,
-                        TitleLabel = rule.Grouping,
-                        SubtitleLabel = rule.ApplicationName,
-                        SubtitleText = rule.RemoteAddresses,
-                        FooterText = rule.Description,
-                        Spacing = (int)rule.Protocol,
-                        ColumnCount = (int)rule.Action,
-                        Rows = (int)rule.Direction,
-                        Gap = (int)rule.Profiles,
-                        IsEnabled = rule.Enabled,
-                        HeaderText = rule.LocalAddresses,
-                        HeaderLabel = rule.LocalPorts,
-                        FooterLabel = rule.RemotePorts,
-                        FooterAltText = rule.InterfaceTypes,
-                        ShowBadge = rule.EdgeTraversal
+                        Name = rule.Name,
+                        Grouping = rule.Grouping,
+                        ApplicationName = rule.ApplicationName,
+                        RemoteAddresses = rule.RemoteAddresses,
+                        Description = rule.Description,
+                        Protocol = (int)rule.Protocol,
+                        Action = (int)rule.Action,
+                        Direction = (int)rule.Direction,
+                        Profiles = (int)rule.Profiles,
+                        Enabled = rule.Enabled,
+                        LocalAddresses = rule.LocalAddresses,
+                        LocalPorts = rule.LocalPorts,
+                        RemotePorts = rule.RemotePorts,
+                        InterfaceTypes = rule.InterfaceTypes,
+                        EdgeTraversal = rule.EdgeTraversal
                     });
                 }
             }
             return items;
         }
 
-        public void AddItem(LayoutSettings node) {
-            dynamic rule = Interaction.CreateObject("HNetCfg.FWRule");
-            rule.Name = node.TitleText;
-            rule.Grouping = node.TitleLabel;
-            rule.ApplicationName = node.SubtitleLabel;
-            rule.Description = node.FooterText;
-            rule.Protocol = node.Spacing;
-            rule.LocalAddresses = node.HeaderText;
-            rule.RemoteAddresses = node.SubtitleText;
-            rule.LocalPorts = node.HeaderLabel;
-            rule.RemotePorts = node.FooterLabel;
-            rule.Direction = node.Rows;
-            rule.Action = node.ColumnCount;
-            rule.Profiles = node.Gap;
-            rule.InterfaceTypes = node.FooterAltText;
-            rule.EdgeTraversal = node.ShowBadge;
-            rule.Enabled = node.IsEnabled;
-            policy.Rules.Add(rule);
+        public void AddItem(LayoutSettings rule) {
+            dynamic firewallRule = Interaction.CreateObject("HNetCfg.FWRule");
+            firewallRule.Name = rule.Name;
+            firewallRule.Grouping = rule.Grouping;
+            firewallRule.ApplicationName = rule.ApplicationName;
+            firewallRule.Description = rule.Description;
+            firewallRule.Protocol = rule.Protocol;
+            firewallRule.LocalAddresses = rule.LocalAddresses;
+            firewallRule.RemoteAddresses = rule.RemoteAddresses;
+            firewallRule.LocalPorts = rule.LocalPorts;
+            firewallRule.RemotePorts = rule.RemotePorts;
+            firewallRule.Direction = rule.Direction;
+            firewallRule.Action = rule.Action;
+            firewallRule.Profiles = rule.Profiles;
+            firewallRule.InterfaceTypes = rule.InterfaceTypes;
+            firewallRule.EdgeTraversal = rule.EdgeTraversal;
+            firewallRule.Enabled = rule.Enabled;
+            policy.Rules.Add(firewallRule);
         }
 
         public void RemoveByName(string name) {

@@ -102,11 +102,11 @@ namespace App.Automation {
                 foreach (BTEBlock.Region region in regions.OrderBy(r => r.Id, StringComparer.Ordinal)) {
                     for (int offset = 0; offset < region.Addresses.Count; offset += 64) {
                         rules.Add(new LayoutSettings {
-                            TitleText = string.Concat(new object[] { StringPool.GetString10(), batchId, StringPool.GetString12(), rules.Count }),
-                            TitleLabel = StringPool.GetString11(),
-                            SubtitleLabel = path,
-                            SubtitleText = string.Join(StringPool.GetString6(), region.Addresses.Skip(offset).Take(64)),
-                            FooterText = StringPool.GetString13() + region.Id + StringPool.GetString14()
+                            Name = string.Concat(new object[] { StringPool.GetString10(), batchId, StringPool.GetString12(), rules.Count }),
+                            Grouping = StringPool.GetString11(),
+                            ApplicationName = path,
+                            RemoteAddresses = string.Join(StringPool.GetString6(), region.Addresses.Skip(offset).Take(64)),
+                            Description = StringPool.GetString13() + region.Id + StringPool.GetString14()
                         });
                     }
                 }
@@ -119,29 +119,29 @@ namespace App.Automation {
         }
 
         /// <summary>
-        /// TitleText is not hashed, so the same rule built under different batch ids hashes the
+        /// Name is not hashed, so the same rule built under different batch ids hashes the
         /// same. Addresses go through a set and are sorted, and the path is lower-cased. Because of
         /// this, address order, duplicates and path case do not change the hash.
         /// </summary>
         public static string ComputeRuleHash(LayoutSettings rule) {
             string separator = StringPool.GetString6();
-            HashSet<string> addresses = ParseAddressSet(rule.SubtitleText);
+            HashSet<string> addresses = ParseAddressSet(rule.RemoteAddresses);
             string joined = string.Join(separator, addresses.OrderBy(a => a, StringComparer.Ordinal));
             string field = StringPool.GetString16();
             string text = string.Concat(new object[] {
-                (rule.SubtitleLabel ?? StringPool.GetString3()).ToLowerInvariant(), field,
+                (rule.ApplicationName ?? StringPool.GetString3()).ToLowerInvariant(), field,
                 joined, field,
-                rule.Spacing, field,
-                rule.Rows, field,
-                rule.ColumnCount, field,
-                rule.Gap, field,
-                rule.IsEnabled, field,
-                rule.HeaderText, field,
-                rule.HeaderLabel, field,
-                rule.FooterLabel, field,
-                rule.FooterAltText, field,
+                rule.Protocol, field,
+                rule.Direction, field,
+                rule.Action, field,
+                rule.Profiles, field,
+                rule.Enabled, field,
+                rule.LocalAddresses, field,
+                rule.LocalPorts, field,
+                rule.RemotePorts, field,
+                rule.InterfaceTypes, field,
                 rule.CaptionText, field,
-                rule.ShowBadge, field,
+                rule.EdgeTraversal, field,
                 rule.ShowBorder
             });
             using (SHA256 sha = SHA256.Create()) {
@@ -192,12 +192,12 @@ namespace App.Automation {
                 List<LayoutSettings> current = store.GetItems();
                 // Only items whose names belong to the new batch are checked at this point,
                 // because the old rules are still present.
-                if (!RulesEqual(rules, current.Where(r => rules.Any(x => x.TitleText == r.TitleText)).ToList())) {
+                if (!RulesEqual(rules, current.Where(r => rules.Any(x => x.Name == r.Name)).ToList())) {
                     throw new Exception(StringPool.GetString17());
                 }
                 foreach (LayoutSettings old in previous) {
                     removed.Add(old);
-                    store.RemoveByName(old.TitleText);
+                    store.RemoveByName(old.Name);
                 }
                 if (!RulesEqual(rules, store.GetItems())) {
                     throw new Exception(StringPool.GetString18());
@@ -214,7 +214,7 @@ namespace App.Automation {
                 }
                 foreach (LayoutSettings rule in added) {
                     try {
-                        store.RemoveByName(rule.TitleText);
+                        store.RemoveByName(rule.Name);
                     } catch (Exception removeError) {
                         errors.Add(removeError.Message);
                     }
@@ -279,11 +279,11 @@ namespace App.Automation {
                 report.AppendLine(StringPool.GetString40() + settings.GamePaths.Count(p => !File.Exists(p)));
                 foreach (LayoutSettings rule in existing) {
                     report.AppendLine(string.Concat(new object[] {
-                        rule.TitleText,
-                        StringPool.GetString41(), rule.Spacing == 17,
-                        StringPool.GetString42(), rule.IsEnabled,
-                        StringPool.GetString43(), rule.Gap,
-                        StringPool.GetString44(), rule.SubtitleText.Split(new char[] { ',' }).Length
+                        rule.Name,
+                        StringPool.GetString41(), rule.Protocol == 17,
+                        StringPool.GetString42(), rule.Enabled,
+                        StringPool.GetString43(), rule.Profiles,
+                        StringPool.GetString44(), rule.RemoteAddresses.Split(new char[] { ',' }).Length
                     }));
                 }
             }
@@ -303,30 +303,30 @@ namespace App.Automation {
             }
             string ruleName = StringPool.GetString48() + Guid.NewGuid().ToString(StringPool.GetString25());
             LayoutSettings probe = new LayoutSettings {
-                TitleText = ruleName,
-                TitleLabel = StringPool.GetString11(),
-                SubtitleLabel = System.Windows.Forms.Application.ExecutablePath,
-                SubtitleText = StringPool.GetString49(),
-                FooterText = StringPool.GetString50()
+                Name = ruleName,
+                Grouping = StringPool.GetString11(),
+                ApplicationName = System.Windows.Forms.Application.ExecutablePath,
+                RemoteAddresses = StringPool.GetString49(),
+                Description = StringPool.GetString50()
             };
             using (AutomationClient client = new AutomationClient()) {
                 try {
                     client.AddItem(probe);
-                    List<LayoutSettings> found = client.GetItems().Where(r => r.TitleText == ruleName).ToList();
+                    List<LayoutSettings> found = client.GetItems().Where(r => r.Name == ruleName).ToList();
                     if (!RulesEqual(new List<LayoutSettings> { probe }, found)) {
                         throw new Exception(StringPool.GetString51());
                     }
                     client.RemoveByName(ruleName);
-                    probe.SubtitleText = StringPool.GetString52();
+                    probe.RemoteAddresses = StringPool.GetString52();
                     client.AddItem(probe);
-                    found = client.GetItems().Where(r => r.TitleText == ruleName).ToList();
+                    found = client.GetItems().Where(r => r.Name == ruleName).ToList();
                     if (!RulesEqual(new List<LayoutSettings> { probe }, found)) {
                         throw new Exception(StringPool.GetString53());
                     }
                 } finally {
                     client.RemoveByName(ruleName);
                 }
-                if (client.GetItems().Any(r => r.TitleText == ruleName)) {
+                if (client.GetItems().Any(r => r.Name == ruleName)) {
                     throw new Exception(StringPool.GetString54());
                 }
             }

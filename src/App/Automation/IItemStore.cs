@@ -8,7 +8,7 @@ namespace App.Automation
     public interface IItemStore : System.IDisposable
     {
         List<LayoutSettings> GetItems();
-        void AddItem(LayoutSettings node);
+        void AddItem(LayoutSettings rule);
         void RemoveByName(string name);
     }
 }

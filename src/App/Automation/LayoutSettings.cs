@@ -4,21 +4,21 @@ namespace App.Automation
 
   public sealed class LayoutSettings
   {
-    public string TitleText;
-    public string TitleLabel;
-    public string SubtitleText;
-    public string SubtitleLabel;
-    public string FooterText;
-    public int Spacing = 17;
-    public int ColumnCount;
-    public int Rows = 2;
-    public int Gap = 7;
-    public bool IsEnabled = true;
-    public bool ShowBadge;
-    public string HeaderText = StringPool.GetString1();
-    public string HeaderLabel = StringPool.GetString1();
-    public string FooterLabel = StringPool.GetString1();
-    public string FooterAltText = StringPool.GetString2();
+    public string Name;
+    public string Grouping;
+    public string RemoteAddresses;
+    public string ApplicationName;
+    public string Description;
+    public int Protocol = 17;
+    public int Action;
+    public int Direction = 2;
+    public int Profiles = 7;
+    public bool Enabled = true;
+    public bool EdgeTraversal;
+    public string LocalAddresses = StringPool.GetString1();
+    public string LocalPorts = StringPool.GetString1();
+    public string RemotePorts = StringPool.GetString1();
+    public string InterfaceTypes = StringPool.GetString2();
     public string CaptionText = StringPool.GetString3();
     public bool ShowBorder;
 
