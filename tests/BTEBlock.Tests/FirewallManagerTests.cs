@@ -188,7 +188,7 @@ namespace BTEBlock.Tests
             Assert.Empty(shipped.Blocked);
 
             shipped.Blocked.Add(shipped.Catalog.Regions[3].Id);
-            FirewallApplier.A(shipped);
+            FirewallApplier.Save(shipped);
             Assert.Equal(shipped.Blocked, FirewallApplier.Load().Blocked);
             DeleteSavedSettings();
         }

@@ -9,7 +9,7 @@ namespace App.Automation {
         /// Parses an IPv4 or IPv6 address with an optional /prefix, clears the host bits and returns
         /// "address/prefix". A bare address gets the full prefix, /32 or /128.
         /// </summary>
-        public static string A(string text) {
+        public static string Canonicalize(string text) {
             string[] parts = text.Split('/');
             IPAddress address;
             if (parts.Length > 2 || !IPAddress.TryParse(parts[0], out address) || (address.AddressFamily == AddressFamily.InterNetwork && parts[0].Split('.').Length != 4)) {

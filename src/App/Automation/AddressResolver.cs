@@ -32,7 +32,7 @@ namespace App.Automation {
             if (text.IndexOf('/') >= 0) {
                 throw new Exception(StringPool.GetString60());
             }
-            string canonical = AddressCanonicalizer.A(text.Trim());
+            string canonical = AddressCanonicalizer.Canonicalize(text.Trim());
             return canonical.Substring(0, canonical.LastIndexOf('/'));
         }
 

@@ -14,7 +14,7 @@ namespace App.Automation {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BTEBlock", "settings.xml"); }
         }
 
-        public static void A(BTEBlock.Settings settings) {
+        public static void Save(BTEBlock.Settings settings) {
             string path = SavedPath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (FileStream stream = File.Create(path)) {

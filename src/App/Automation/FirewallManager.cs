@@ -245,7 +245,7 @@ namespace App.Automation {
                 if (rules.Count > 0 && !client.LoadOptions().IsEmpty()) {
                     throw new Exception(StringPool.GetString26() + client.LoadOptions());
                 }
-                ApplyRules(client, rules, () => FirewallApplier.A(settings));
+                ApplyRules(client, rules, () => FirewallApplier.Save(settings));
             }
         }
 
@@ -258,7 +258,7 @@ namespace App.Automation {
             BTEBlock.Settings cleared = settings.Clone();
             cleared.Blocked.Clear();
             using (AutomationClient client = new AutomationClient()) {
-                ApplyRules(client, new List<LayoutSettings>(), () => FirewallApplier.A(cleared));
+                ApplyRules(client, new List<LayoutSettings>(), () => FirewallApplier.Save(cleared));
             }
         }
 
@@ -357,7 +357,7 @@ namespace App.Automation {
                 }
                 entry = string.Concat(parts[0], StringPool.GetString59(), prefixLength);
             }
-            return AddressCanonicalizer.A(entry);
+            return AddressCanonicalizer.Canonicalize(entry);
         }
     }
 }

@@ -104,7 +104,7 @@ namespace App.Automation
 				if (dialog.ShowDialog(this) == DialogResult.OK && !Settings.GamePaths.Contains(dialog.FileName))
 				{
 					Settings.GamePaths.Add(dialog.FileName);
-					FirewallApplier.A(Settings);
+					FirewallApplier.Save(Settings);
 				}
 			}
 		}
