@@ -9,9 +9,9 @@ namespace BTEBlock {
         public string RegionId;
         public string Target;
         public App.Automation.ItemKind State;
-        public System.Nullable<long> Milliseconds;
+        public long? Milliseconds;
         public int Received;
         public int Sent;
-        public System.DateTime MeasuredUtc;
+        public DateTime MeasuredUtc;
     }
 }

@@ -87,16 +87,16 @@ namespace App.Automation
 		{
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			Color color = (IsSelected ? Theme.Orange : ((!IsHighlighted) ? (isHovered ? Color.FromArgb(48, 49, 71) : Theme.Surface) : Color.FromArgb(68, 54, 102)));
-			Color color2 = Color.FromArgb(55, Theme.Muted);
-			Color color3 = (IsSelected ? Theme.Background : ((!IsEmphasized) ? Color.White : Theme.Red));
+			Color fill = (IsSelected ? Theme.Orange : ((!IsHighlighted) ? (isHovered ? Color.FromArgb(48, 49, 71) : Theme.Surface) : Color.FromArgb(68, 54, 102)));
+			Color border = Color.FromArgb(55, Theme.Muted);
+			Color textColor = (IsSelected ? Theme.Background : ((!IsEmphasized) ? Color.White : Theme.Red));
 			// The 3 px inset keeps the anti-aliased rounded border inside the control bounds.
-			Theme.DrawRoundedRectangle(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), color, IsHighlighted ? Theme.Accent : color2, 10);
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), fill, IsHighlighted ? Theme.Accent : border, 10);
 			if (rippleProgress > 0f && Theme.AnimateRipple)
 			{
 				// The clip is saved and restored so that only the ripple is clipped to the rounded
 				// shape, and the text and focus rectangle below draw unclipped.
-				GraphicsState gState = graphics.Save();
+				GraphicsState state = graphics.Save();
 				using (GraphicsPath path = Theme.RoundedRectangle(new Rectangle(1, 1, base.Width - 3, base.Height - 3), 10))
 				{
 					graphics.SetClip(path);
@@ -104,21 +104,21 @@ namespace App.Automation
 				// Ripple radius grows as progress falls: radius is (1 - progress) * Width and
 				// alpha is progress * 38. At progress 0.52 on a 200 px button that is a 96 px
 				// radius at alpha 19.
-				float num = (1f - rippleProgress) * (float)base.Width;
+				float radius = (1f - rippleProgress) * base.Width;
 				using (SolidBrush brush = new SolidBrush(Color.FromArgb((int)(rippleProgress * 38f), IsSelected ? Color.White : Theme.Accent)))
 				{
-					graphics.FillEllipse(brush, (float)rippleCenter.X - num, (float)rippleCenter.Y - num, num * 2f, num * 2f);
+					graphics.FillEllipse(brush, rippleCenter.X - radius, rippleCenter.Y - radius, radius * 2f, radius * 2f);
 				}
-				graphics.Restore(gState);
+				graphics.Restore(state);
 			}
 			TextFormatFlags textFormatFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
 			// Any character in the Arabic block U+0600 to U+06FF switches the whole label to
 			// right-to-left layout.
-			if (((IEnumerable<char>)Text).Any(IsArabicChar))
+			if (Text.Any(IsArabicChar))
 			{
 				textFormatFlags |= TextFormatFlags.RightToLeft;
 			}
-			TextRenderer.DrawText((IDeviceContext)graphics, base.Text, base.Font, new Rectangle(8, 3, base.Width - 16, base.Height - 6), base.Enabled ? color3 : Theme.Muted, textFormatFlags);
+			TextRenderer.DrawText(graphics, base.Text, base.Font, new Rectangle(8, 3, base.Width - 16, base.Height - 6), base.Enabled ? textColor : Theme.Muted, textFormatFlags);
 			if (Focused)
 			{
 				using (Pen pen = new Pen(Theme.Accent))
@@ -179,11 +179,11 @@ namespace App.Automation
 			{
 				throw new ArgumentOutOfRangeException(StringPool.GetString517());
 			}
-			bool flag = selectedIndex != value;
+			bool changed = selectedIndex != value;
 			selectedIndex = value;
 			base.Text = ((value < 0) ? StringPool.GetString3() : (Options[value] + StringPool.GetString518()));
 			Invalidate();
-			if (flag && selectionChanged != null)
+			if (changed && selectionChanged != null)
 			{
 				selectionChanged(this, EventArgs.Empty);
 			}
@@ -388,33 +388,33 @@ namespace App.Automation
 			}
 			Graphics graphics = e.Graphics;
 			graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			Color color = (IsActive ? Theme.Red : Theme.Green);
+			Color statusColor = (IsActive ? Theme.Red : Theme.Green);
 			Theme.DrawRoundedRectangle(graphics, new Rectangle(1, 1, base.Width - 3, base.Height - 3), IsActive ? Color.FromArgb(44, 31, 45) : (isHovered ? Color.FromArgb(38, 38, 59) : Theme.Surface), base.Focused ? Theme.Orange : (IsActive ? Color.FromArgb(90, Theme.Red) : Color.FromArgb(36, Theme.Muted)), 12);
 			Theme.DrawRoundedRectangle(graphics, new Rectangle(12, 18, 38, 38), Color.FromArgb(32, Theme.Accent), Color.FromArgb(28, Theme.Accent), 10);
 			// The MiddleEast flag is tested after only the first two Id checks, so a middle-east
 			// region matching a later Id still gets the middle-east badge.
-			string text = ((CurrentRegion.Id == StringPool.GetString61()) ? StringPool.GetString449() : ((CurrentRegion.Id == StringPool.GetString65()) ? StringPool.GetString448() : (CurrentRegion.MiddleEast ? StringPool.GetString447() : ((CurrentRegion.Id == StringPool.GetString63()) ? StringPool.GetString446() : ((CurrentRegion.Id == StringPool.GetString69()) ? StringPool.GetString445() : ((CurrentRegion.Id == StringPool.GetString71()) ? StringPool.GetString444() : ((CurrentRegion.Id == StringPool.GetString79()) ? StringPool.GetString443() : ((CurrentRegion.Id == StringPool.GetString81()) ? StringPool.GetString442() : ((CurrentRegion.Id == StringPool.GetString77() || CurrentRegion.Id == StringPool.GetString75() || CurrentRegion.Id == StringPool.GetString73()) ? StringPool.GetString441() : StringPool.GetString440())))))))));
-			TextRenderer.DrawText((IDeviceContext)graphics, text, badgeFont, new Rectangle(12, 18, 38, 38), Theme.Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+			string badge = ((CurrentRegion.Id == StringPool.GetString61()) ? StringPool.GetString449() : ((CurrentRegion.Id == StringPool.GetString65()) ? StringPool.GetString448() : (CurrentRegion.MiddleEast ? StringPool.GetString447() : ((CurrentRegion.Id == StringPool.GetString63()) ? StringPool.GetString446() : ((CurrentRegion.Id == StringPool.GetString69()) ? StringPool.GetString445() : ((CurrentRegion.Id == StringPool.GetString71()) ? StringPool.GetString444() : ((CurrentRegion.Id == StringPool.GetString79()) ? StringPool.GetString443() : ((CurrentRegion.Id == StringPool.GetString81()) ? StringPool.GetString442() : ((CurrentRegion.Id == StringPool.GetString77() || CurrentRegion.Id == StringPool.GetString75() || CurrentRegion.Id == StringPool.GetString73()) ? StringPool.GetString441() : StringPool.GetString440())))))))));
+			TextRenderer.DrawText(graphics, badge, badgeFont, new Rectangle(12, 18, 38, 38), Theme.Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 			TextFormatFlags textFormatFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter;
 			if (UseArabicNames)
 			{
 				textFormatFlags |= TextFormatFlags.Right | TextFormatFlags.RightToLeft;
 			}
-			TextRenderer.DrawText((IDeviceContext)graphics, UseArabicNames ? CurrentRegion.NameAr : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(CurrentRegion.NameEn).Replace(StringPool.GetString450(), StringPool.GetString451()), titleFont, new Rectangle(59, 9, base.Width - 83, 29), Color.White, textFormatFlags);
-			TextRenderer.DrawText((IDeviceContext)graphics, CurrentRegion.Id.ToUpperInvariant(), idFont, new Rectangle(60, 44, 48, 22), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+			TextRenderer.DrawText(graphics, UseArabicNames ? CurrentRegion.NameAr : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(CurrentRegion.NameEn).Replace(StringPool.GetString450(), StringPool.GetString451()), titleFont, new Rectangle(59, 9, base.Width - 83, 29), Color.White, textFormatFlags);
+			TextRenderer.DrawText(graphics, CurrentRegion.Id.ToUpperInvariant(), idFont, new Rectangle(60, 44, 48, 22), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 			// Measured latency up to 80 ms gets the first colour, 81 to 150 the second, and above
 			// 150 the third. A measured state with no value counts as above 150, and every other
 			// state uses the muted colour.
-			Color color2 = ((Latency.State == ItemKind.Third) ? (Latency.Milliseconds.GetValueOrDefault() <= 80 && Latency.Milliseconds.HasValue ? Theme.Green : ((Latency.Milliseconds.GetValueOrDefault() <= 150 && Latency.Milliseconds.HasValue) ? Theme.Orange : Theme.Red)) : Theme.Muted);
-			Theme.DrawRoundedRectangle(graphics, new Rectangle(base.Width - 77, 42, 64, 26), Color.FromArgb(18, color2), Color.FromArgb(22, color2), 8);
-			TextRenderer.DrawText((IDeviceContext)graphics, GetStatusText(), latencyFont, new Rectangle(base.Width - 76, 42, 62, 26), color2, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-			using (SolidBrush brush = new SolidBrush(color))
+			Color latencyColor = ((Latency.State == ItemKind.Third) ? (Latency.Milliseconds <= 80 ? Theme.Green : (Latency.Milliseconds <= 150 ? Theme.Orange : Theme.Red)) : Theme.Muted);
+			Theme.DrawRoundedRectangle(graphics, new Rectangle(base.Width - 77, 42, 64, 26), Color.FromArgb(18, latencyColor), Color.FromArgb(22, latencyColor), 8);
+			TextRenderer.DrawText(graphics, GetStatusText(), latencyFont, new Rectangle(base.Width - 76, 42, 62, 26), latencyColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
+			using (SolidBrush brush = new SolidBrush(statusColor))
 			{
 				graphics.FillEllipse(brush, base.Width - 18, 20, 6, 6);
 			}
 			// The left edge never goes below 110, so on narrow tiles the label stays clear of the
 			// id text, which ends at 108.
-			TextRenderer.DrawText((IDeviceContext)graphics, UseArabicNames ? (IsActive ? StringPool.GetString455() : StringPool.GetString454()) : (IsActive ? StringPool.GetString453() : StringPool.GetString452()), statusFont, new Rectangle(Math.Max(110, base.Width - 143), 44, 57, 22), color, TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
+			TextRenderer.DrawText(graphics, UseArabicNames ? (IsActive ? StringPool.GetString455() : StringPool.GetString454()) : (IsActive ? StringPool.GetString453() : StringPool.GetString452()), statusFont, new Rectangle(Math.Max(110, base.Width - 143), 44, 57, 22), statusColor, TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
 		}
 	}
 }

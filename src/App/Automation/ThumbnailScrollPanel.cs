@@ -133,9 +133,9 @@ namespace App.Automation
       ItemFocusHandler handler = new ItemFocusHandler();
       handler.item = tile;
       handler.owner = this;
-      handler.item.MouseWheel += OnItemMouseWheel;
-      handler.item.GotFocus += handler.OnGotFocus;
-      ItemsPanel.Controls.Add(handler.item);
+      tile.MouseWheel += OnItemMouseWheel;
+      tile.GotFocus += handler.OnGotFocus;
+      ItemsPanel.Controls.Add(tile);
     }
 
     public void ScrollIntoView(Control control)
